@@ -61,10 +61,9 @@ namespace dramerio.Obiwan.Helper
                         return;
 
                     var outdatedDateTime = DateTime.Now - TimeSpan.FromSeconds(10);
-                    // The current send was added just above, so Max() is always at least now minus
-                    // a few milliseconds. This branch therefore reopens the circuit whenever it is
-                    // reached.
-                    if (SentMails.Max() > outdatedDateTime)
+                    // The current send, added last just above, is left out, so only earlier mails
+                    // can reopen the circuit.
+                    if (SentMails.Take(SentMails.Count - 1).Any(d => d > outdatedDateTime))
                     {
                         restartDateTime = DateTime.Now + keepOpenTime;
                     }
@@ -183,14 +182,15 @@ namespace dramerio.Obiwan.Helper
         }
 
         /// <summary>
-        /// Turns "X" into "&lt;mailTemplateFolderPath&gt;\X.html", relative to the current working
-        /// directory. A missing template gives an empty body, not an error.
+        /// Turns "X" into "&lt;mailTemplateFolderPath&gt;/X.html" (joined with the platform's
+        /// separator), relative to the current working directory. A missing template gives an
+        /// empty body, not an error.
         /// </summary>
         public string RenderMailTemplate(string templateName, object context)
         {
             if (!templateName.EndsWith(".html", StringComparison.CurrentCultureIgnoreCase))
                 templateName = templateName + ".html";
-            templateName = mailTemplateFolderPath + "\\" + templateName;
+            templateName = Path.Combine(mailTemplateFolderPath, templateName);
 
             if (!File.Exists(templateName))
             {
