@@ -396,7 +396,8 @@ namespace dramerio.Obiwan.UploadService {
         }
         
         public System.Threading.Tasks.Task<dramerio.Obiwan.UploadService.UploadResponse> UploadAsync(dramerio.Obiwan.UploadService.UploadRequest request) {
-            return base.Channel.UploadAsync(request);
+            // Mono's WCF client has no Task-based operations, so the synchronous one runs on a task.
+            return System.Threading.Tasks.Task.Run(() => ((dramerio.Obiwan.UploadService.IUploadService)(this)).Upload(request));
         }
         
         public string Commit(dramerio.Obiwan.UploadService.CommitRequest req) {
