@@ -106,15 +106,17 @@ namespace dramerio.Obiwan.Helper
             // is not added.
             if ((ClientSettings.Instance?.UploadServers?.Count).GetValueOrDefault() <= burnedUrls.Count()) return false;
 
+            // The inner layers report the URL of the client they wrap through IKnowMyUrl; a directly
+            // wrapped UploadServiceClient exposes its endpoint. Anything else throws
+            // NotSupportedException from inside the caller's catch, replacing the call's own
+            // exception.
             UploadServiceClient us = uploadService as UploadServiceClient;
-            // Only a directly wrapped UploadServiceClient exposes its endpoint. Anything else
-            // throws NotSupportedException from inside the caller's catch, replacing the call's
-            // own exception.
-            if (us == null) throw new NotSupportedException("Clients other than UploadServiceClient are not supported");
+            IKnowMyUrl knows = uploadService as IKnowMyUrl;
+            if (us == null && knows == null) throw new NotSupportedException("Clients other than UploadServiceClient are not supported");
 
-            // OriginalString keeps the URL text as configured, so it matches the UploadServers
-            // entries; ToString may normalise it.
-            string currentUrl = us.Endpoint.Address.Uri.OriginalString;
+            // It must match the UploadServers entries: OriginalString keeps the URL text as
+            // configured, while the inner layers report Uri.ToString(), which may normalise it.
+            string currentUrl = knows != null ? knows.GetUrl() : us.Endpoint.Address.Uri.OriginalString;
             burnedUrls.Add(currentUrl);
             youngestBurndedUrlTimestamp = DateTime.Now;
 
