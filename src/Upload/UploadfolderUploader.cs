@@ -139,8 +139,7 @@ namespace dramerio.Obiwan.Upload
                                 // The ".uploading" extension is swapped for ".error", so the guid
                                 // stays in the name for a later retry.
                                 var renameErrorPath = Path.ChangeExtension(uploadingFilePath, "error");
-                                // Collected only for files that were not already in error, but the
-                                // dictionary is never sent.
+                                // Collected only for files that were not already in error.
                                 if (!wasAlreadyAnError)
                                     fileErrors.Add(renameErrorPath, message);
 
@@ -148,6 +147,11 @@ namespace dramerio.Obiwan.Upload
                             }
                         }
                         uploadingFilePath = null;
+                    }
+
+                    if (fileErrors.Any())
+                    {
+                        Mailer.Instance.SendErrormail(fileErrors);
                     }
                 }
                 catch (DirectoryNotFoundException dex)
