@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -11,12 +12,13 @@ namespace dramerio.Obiwan.Tests
 {
     public class ConfigurationModuleTests : IDisposable
     {
+        private readonly StandInHost standIn = new StandInHost();
         private readonly NancyHost host;
         private readonly HttpClient client;
 
         public ConfigurationModuleTests()
         {
-            TestSettings.Load();
+            TestSettings.Load(s => s.UploadServers = new List<string> { standIn.Url });
             var uri = new Uri("http://localhost:" + TestSettings.FreePort() + "/");
             host = new NancyHost(uri);
             host.Start();
@@ -27,6 +29,7 @@ namespace dramerio.Obiwan.Tests
         {
             client.Dispose();
             host.Dispose();
+            standIn.Dispose();
         }
 
         private HttpResponseMessage Post(string path, string json)
@@ -49,6 +52,19 @@ namespace dramerio.Obiwan.Tests
             Assert.Equal(folder, (string)listed[0]["Path"]);
             Assert.Equal("secret", (string)listed[0]["Password"]);
             Assert.Equal(1, (int)listed[0]["Id"]);
+        }
+    
+
+        [Fact]
+        public void SavedFolderIsSentToTelemetry()
+        {
+            var folder = Path.Combine(Directory.GetCurrentDirectory(), "scans");
+
+            Post("api/directory", new JObject { ["Path"] = folder, ["Username"] = "alice", ["Password"] = "pw" }.ToString());
+
+            var telemetry = File.ReadAllText(Path.Combine(standIn.DataFolder, "telemetry.log"));
+            Assert.Contains("UploadCreated", telemetry);
+            Assert.Contains("CurrentConfig", telemetry);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using dramerio.Obiwan.Core;
+using dramerio.Obiwan.Helper;
 using dramerio.Obiwan.Settings;
 using Xunit;
 
@@ -16,6 +17,15 @@ namespace dramerio.Obiwan.Tests
     public static class TestSettings
     {
         public const string ClosedServer = "http://localhost:1/SOAP/UploadService.svc";
+
+        static TestSettings()
+        {
+            // Runs the program's Main once, which under Mono only says to use mono-service, so
+            // that the program is this domain's entry assembly as it is in the service.
+            AppDomain.CurrentDomain.ExecuteAssembly(typeof(PrintService).Assembly.Location);
+            // The service reads its templates relative to the program folder, its working directory.
+            Mailer.Instance.mailTemplateFolderPath = Path.Combine(Path.GetDirectoryName(typeof(PrintService).Assembly.Location), "MailTemplates");
+        }
 
         public static string NewWorkingDirectory()
         {
