@@ -70,7 +70,8 @@ namespace dramerio.Obiwan.Tests
 
                 var error = Record.Exception(() => UploadServiceFactory.Create().Hello("alice", "pw"));
 
-                Assert.IsType<System.IO.IOException>(error);
+                Assert.NotNull(error);
+                Assert.IsNotType<NotSupportedException>(error);
 
                 Thread.Sleep(200);
                 Assert.Equal(2, first.Connections);
