@@ -24,7 +24,7 @@ namespace dramerio.Obiwan.Tests
             TestSettings.Load(s =>
             {
                 s.UploadServers = new List<string> { standIn.Url };
-                s.UploadFolders.Add(new UploadContainer { Path = "in", Username = "alice", Password = Crypto.Encrypt("pw") });
+                s.UploadFolders.Add(new UploadContainer { Id = 1, Path = "in", Username = "alice", Password = Crypto.Encrypt("pw") });
             });
             ServerSettings.Instance = new ServerSettings();
             var uri = new Uri("http://localhost:" + TestSettings.FreePort() + "/");
@@ -43,6 +43,40 @@ namespace dramerio.Obiwan.Tests
         private void ServerSetting(string line) => File.WriteAllText(Path.Combine(standIn.DataFolder, "settings.txt"), line + "\n");
 
         private string Get(string path) => client.GetStringAsync(path).Result;
+
+        private HttpResponseMessage Post(string path, string json)
+        {
+            return client.PostAsync(path, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+        }
+
+        [Fact]
+        public void PostedFolderIsSavedEncryptedAndListed()
+        {
+            var folder = Path.Combine(Directory.GetCurrentDirectory(), "scans");
+            var response = Post("api/directory", new JObject { ["Path"] = folder, ["Username"] = "u", ["Password"] = "secret", ["IsEnabled"] = true }.ToString());
+
+            Assert.Equal(200, (int)response.StatusCode);
+            Assert.True(Directory.Exists(folder));
+            var saved = File.ReadAllText("settings.xml");
+            Assert.Contains(folder, saved);
+            Assert.DoesNotContain("secret", saved);
+            var listed = JArray.Parse(Get("api/directories"));
+            Assert.Equal(folder, (string)listed[1]["Path"]);
+            Assert.Equal("secret", (string)listed[1]["Password"]);
+            Assert.Equal(2, (int)listed[1]["Id"]);
+        }
+
+        [Fact]
+        public void SavedFolderIsSentToTelemetry()
+        {
+            var folder = Path.Combine(Directory.GetCurrentDirectory(), "scans");
+
+            Post("api/directory", new JObject { ["Path"] = folder, ["Username"] = "alice", ["Password"] = "pw" }.ToString());
+
+            var telemetry = File.ReadAllText(Path.Combine(standIn.DataFolder, "telemetry.log"));
+            Assert.Contains("UploadCreated", telemetry);
+            Assert.Contains("CurrentConfig", telemetry);
+        }
 
         [Fact]
         public void MessageOfTheDayComesFromTheServerOrIsEmpty()
