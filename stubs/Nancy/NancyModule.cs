@@ -36,8 +36,6 @@ namespace Nancy
             set { values[name] = new DynamicDictionaryValue(value); }
         }
 
-        public IEnumerable<string> Keys => values.Keys;
-
         public override bool TryGetMember(GetMemberBinder binder, out object result)
         {
             result = this[binder.Name];
@@ -55,12 +53,6 @@ namespace Nancy
         public object Value { get; }
 
         public static implicit operator string(DynamicDictionaryValue value) => value?.Value?.ToString();
-
-        public override bool TryConvert(ConvertBinder binder, out object result)
-        {
-            result = binder.Type == typeof(string) ? Value?.ToString() : Convert.ChangeType(Value, binder.Type);
-            return true;
-        }
 
         public override string ToString() => Value?.ToString();
     }

@@ -8,13 +8,11 @@ namespace Nancy.Validation
 {
     public class ModelValidationError
     {
-        public ModelValidationError(string memberName, string errorMessage)
+        public ModelValidationError(string errorMessage)
         {
-            MemberNames = new[] { memberName };
             ErrorMessage = errorMessage;
         }
 
-        public IEnumerable<string> MemberNames { get; }
         public string ErrorMessage { get; }
     }
 
@@ -33,7 +31,7 @@ namespace Nancy.Validation
             {
                 errors[name] = list = new List<ModelValidationError>();
             }
-            list.Add(new ModelValidationError(name, errorMessage));
+            list.Add(new ModelValidationError(errorMessage));
         }
     }
 
