@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using dramerio.Obiwan.Helper;
 using Polly.CircuitBreaker;
 using Xunit;
@@ -93,6 +95,22 @@ namespace dramerio.Obiwan.Tests
 
             Assert.Throws<BrokenCircuitException>(() => breaker.Hello(user, "pw"));
             Assert.ThrowsAny<CommunicationException>(() => breaker.Hello("other-" + user, "pw"));
+        }
+
+        [Fact]
+        public void NewUsersCalledFromManyThreadsAtOnceGetOneBreakerEach()
+        {
+            var breaker = new UploadServiceCircuitBreaker(null);
+            var users = Enumerable.Range(0, 5000).Select(i => "parallel-" + Guid.NewGuid()).ToArray();
+            var start = new Barrier(4);
+            var workers = Enumerable.Range(0, 4).Select(_ => Task.Factory.StartNew(() =>
+            {
+                start.SignalAndWait();
+                return users.Select(u => new[] { breaker.GetPolicy(u), breaker.GetAsyncPolicy(u) }).ToArray();
+            }, TaskCreationOptions.LongRunning)).ToArray();
+
+            Assert.True(Task.WaitAll(workers, TimeSpan.FromSeconds(30)));
+            Assert.All(workers, w => Assert.Equal(workers[0].Result.SelectMany(p => p), w.Result.SelectMany(p => p)));
         }
     }
 }

@@ -33,25 +33,33 @@ namespace dramerio.Obiwan.Helper
         /// </summary>
         public Policy GetPolicy(string userName)
         {
-            if (!breakerPolicies.ContainsKey(userName))
+            // Calls come from several threads at once (timers, print jobs, the page), so the
+            // shared map is only read and filled under its lock.
+            lock (breakerPolicies)
             {
-                // After 50 exceptions in a row the circuit opens. For the next 60 minutes calls
-                // throw BrokenCircuitException without reaching the service, then one trial call
-                // decides whether it closes again.
-                breakerPolicies.Add(userName, Policy
-               .Handle<Exception>().CircuitBreaker(50, TimeSpan.FromMinutes(60)));
+                if (!breakerPolicies.ContainsKey(userName))
+                {
+                    // After 50 exceptions in a row the circuit opens. For the next 60 minutes calls
+                    // throw BrokenCircuitException without reaching the service, then one trial call
+                    // decides whether it closes again.
+                    breakerPolicies.Add(userName, Policy
+                   .Handle<Exception>().CircuitBreaker(50, TimeSpan.FromMinutes(60)));
+                }
+                return breakerPolicies[userName];
             }
-            return breakerPolicies[userName];
         }
 
         public Policy GetAsyncPolicy(string userName)
         {
-            if (!asyncBreakerPolicies.ContainsKey(userName))
+            lock (asyncBreakerPolicies)
             {
-                asyncBreakerPolicies.Add(userName, Policy
-                .Handle<Exception>().CircuitBreakerAsync(50, TimeSpan.FromMinutes(60)));
+                if (!asyncBreakerPolicies.ContainsKey(userName))
+                {
+                    asyncBreakerPolicies.Add(userName, Policy
+                    .Handle<Exception>().CircuitBreakerAsync(50, TimeSpan.FromMinutes(60)));
+                }
+                return asyncBreakerPolicies[userName];
             }
-            return asyncBreakerPolicies[userName];
 
         }
 
