@@ -34,13 +34,19 @@ namespace dramerio.Obiwan.Tests
         }
 
         [Fact]
-        public void TestMailReachesTheSmtpServerFromTheSenderAddress()
+        public void TestMailUsesTheGivenSettingsNotTheSavedOnes()
         {
-            Mailer.Instance.SendTestmail(ClientSettings.Instance.MailSettings);
+            Mailer.Instance.SendTestmail(new MailSettings
+            {
+                MailServer = "127.0.0.1",
+                MailPort = sink.Port,
+                MailAdminAddress = "new-admin@example.com",
+                MailSenderAddress = "new-sender@example.com"
+            });
 
             var mail = NextMail();
-            Assert.Contains("From: printer@example.com", mail);
-            Assert.Contains("To: admin@example.com", mail);
+            Assert.Contains("From: new-sender@example.com", mail);
+            Assert.Contains("To: new-admin@example.com", mail);
             Assert.Contains("Die E-Mail-Einstellungen funktionieren", mail);
         }
 

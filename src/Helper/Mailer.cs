@@ -152,8 +152,8 @@ namespace dramerio.Obiwan.Helper
         }
 
         /// <summary>
-        /// With no MailServer it returns silently and sends nothing, even though Send could use the
-        /// cloud path.
+        /// Sends with the given settings, not the saved ones. With no MailServer it returns
+        /// silently and sends nothing, even though Send could use the cloud path.
         /// </summary>
         public void SendTestmail(MailSettings settings)
         {
@@ -168,17 +168,17 @@ namespace dramerio.Obiwan.Helper
                 return;
             }
 
-            SendMail("TestMail", "smartprint Testnachricht");
+            SendMail("TestMail", "smartprint Testnachricht", null, settings);
 
 
         }
 
-        public void SendMail(string templateName, string subject, object context = null)
+        public void SendMail(string templateName, string subject, object context = null, MailSettings settings = null)
         {
 
             var body = RenderMailTemplate(templateName, context);
 
-            Send(subject, body);
+            Send(subject, body, settings);
         }
 
         /// <summary>
@@ -200,15 +200,16 @@ namespace dramerio.Obiwan.Helper
             return template(context);
         }
 
-        private void Send(string subject, string body)
+        private void Send(string subject, string body, MailSettings settings = null)
         {
             try
             {
                 EnsureClientSettingsLoaded();
+                var mailSettings = settings ?? ClientSettings.Instance.MailSettings;
 
                 // Without an SMTP server, the mail goes through the upload service, using the
                 // credentials of the first printer or, if there are none, the first upload folder.
-                if (String.IsNullOrEmpty(ClientSettings.Instance?.MailSettings?.MailServer))
+                if (String.IsNullOrEmpty(mailSettings?.MailServer))
                 {
                     // Use dramerio Cloud to send Mail
                     var ogSettings = ClientSettings.Instance;
@@ -218,9 +219,9 @@ namespace dramerio.Obiwan.Helper
                     var recipients = new List<string>();
                     // Without an admin address the recipient list stays empty, and the service
                     // decides where the mail goes.
-                    if (!String.IsNullOrWhiteSpace(ClientSettings.Instance?.MailSettings?.MailAdminAddress))
+                    if (!String.IsNullOrWhiteSpace(mailSettings?.MailAdminAddress))
                     {
-                        recipients.Add(ClientSettings.Instance.MailSettings.MailAdminAddress);
+                        recipients.Add(mailSettings.MailAdminAddress);
                     }
                     var req = new SendMailRequest
                     {
@@ -246,18 +247,18 @@ namespace dramerio.Obiwan.Helper
                     // The fixed address is the default sender and also goes in Bcc.
                     // MailAdminAddress must be a valid address here, or the constructor throws and
                     // the catch below logs it.
-                    using (var mail = new MailMessage("support@printservice.example", ClientSettings.Instance.MailSettings.MailAdminAddress))
+                    using (var mail = new MailMessage("support@printservice.example", mailSettings.MailAdminAddress))
                     {
-                        if (!String.IsNullOrEmpty(ClientSettings.Instance.MailSettings.MailSenderAddress))
+                        if (!String.IsNullOrEmpty(mailSettings.MailSenderAddress))
                         {
                             // A configured sender address replaces both From and Sender.
-                            mail.From = mail.Sender = new MailAddress(ClientSettings.Instance.MailSettings.MailSenderAddress);
+                            mail.From = mail.Sender = new MailAddress(mailSettings.MailSenderAddress);
                         }
                         mail.Bcc.Add("support@printservice.example");
                         mail.Subject = subject;
                         mail.IsBodyHtml = true;
                         mail.Body = body;
-                        using (var emailClient = CreateSmtpClient(ClientSettings.Instance.MailSettings))
+                        using (var emailClient = CreateSmtpClient(mailSettings))
                         {
                             emailClient.Send(mail);
                         }
