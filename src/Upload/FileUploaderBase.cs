@@ -175,7 +175,7 @@ namespace dramerio.Obiwan.Upload
             try
             {
                 //delete file or move it to archive
-                if (string.IsNullOrEmpty(uploadContainer.Archive) || !Directory.Exists(uploadContainer.Archive))
+                if (string.IsNullOrEmpty(uploadContainer.Archive))
                 {
                     log.Trace("No archive path defined. Deleting file...");
                     File.Delete(uploadingFilePath);
