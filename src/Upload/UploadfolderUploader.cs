@@ -76,7 +76,9 @@ namespace dramerio.Obiwan.Upload
                                 continue;
                             }
 
-                            if (Path.GetExtension(file) == ".error")
+                            // Only "name.guid.error" is an earlier failed upload; any other file
+                            // ending in ".error" is uploaded like the rest.
+                            if (Path.GetExtension(file) == ".error" && Guid.TryParse(Path.GetExtension(file.Replace(".error", "")).TrimStart('.'), out _))
                             {
                                 // Takes the guid from "name.guid.error"; the renamed file is then
                                 // uploaded again under the same transaction.
