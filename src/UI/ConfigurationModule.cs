@@ -468,18 +468,18 @@ namespace dramerio.Obiwan.UI
         /// <returns>The response.</returns>
         public object CreatePrinter(dynamic parameters)
         {
-            if (isCreatingSystemPrinter)
+            lock (lockObj)
             {
-                return Negotiate.WithModel("Es wird bereits ein Drucker angelegt").WithStatusCode(HttpStatusCode.BadRequest); 
+                if (isCreatingSystemPrinter)
+                {
+                    return Negotiate.WithModel("Es wird bereits ein Drucker angelegt").WithStatusCode(HttpStatusCode.BadRequest); 
+                }
+                isCreatingSystemPrinter = true;
             }
 
             try
             {
                 int id = 0;
-                lock (lockObj)
-                {
-                    isCreatingSystemPrinter = true;
-                }
                 
                 int.TryParse(parameters.id, out id);
                 if (id == 0)
