@@ -104,8 +104,10 @@ namespace dramerio.Obiwan.Helper
             }
             ProcessStartInfo start = new ProcessStartInfo(this.PowerShellExePath);
             start.Arguments = arguments.ToString();
-            var execProcess = Process.Start(start);
-            execProcess.WaitForExit();
+            using (var execProcess = Process.Start(start))
+            {
+                execProcess.WaitForExit();
+            }
         }
 
         /// <summary>
