@@ -196,19 +196,19 @@ namespace dramerio.Obiwan.UI
         public object SaveDirectory()
         {
             log.Debug("Saving upload folder settings");
-            var uploadfolder = this.Bind<ConfiguredDirectory>();
+            var configured = this.Bind<ConfiguredDirectory>();
 
             // create folders in case they do not exist yet
-            var res = FileSystemHelper.CreateDirectoryIfRequired(uploadfolder.Path, "Path");
+            var res = FileSystemHelper.CreateDirectoryIfRequired(configured.Path, "Path");
             if (!res.IsValid)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.BadRequest).WithModel(res);
             }
 
             // create archive/output folder in case it is not set to empty directory
-            if (!string.IsNullOrEmpty(uploadfolder.Archive))
+            if (!string.IsNullOrEmpty(configured.Archive))
             {
-                res = FileSystemHelper.CreateDirectoryIfRequired(uploadfolder.Archive, "Archive");
+                res = FileSystemHelper.CreateDirectoryIfRequired(configured.Archive, "Archive");
                 if (!res.IsValid)
                 {
                     string errorMessage = string.Join("\r\n", res.Errors.SelectMany(e => e.Value)
@@ -221,7 +221,7 @@ namespace dramerio.Obiwan.UI
             
             try
             {
-                var validationResult = this.Validate(uploadfolder);
+                var validationResult = this.Validate(configured);
 
                 if (!validationResult.IsValid)
                 {
@@ -239,7 +239,7 @@ namespace dramerio.Obiwan.UI
 
             try
             {
-                var uploadFolder = Mapper.Map<UploadContainer>(uploadfolder);
+                var uploadFolder = Mapper.Map<UploadContainer>(configured);
                 var old = ClientSettings.Instance.UploadFolders.FirstOrDefault(f => f.Id == uploadFolder.Id);
                 if (old == null)
                 {
