@@ -20,22 +20,22 @@ namespace dramerio.Obiwan.Helper
             if (String.IsNullOrEmpty(settings.Url))
                 return;
 
-            var basicHttpsBinding = client.Endpoint.Binding as BasicHttpBinding;
-            if(basicHttpsBinding == null)
+            var basicHttpBinding = client.Endpoint.Binding as BasicHttpBinding;
+            if(basicHttpBinding == null)
                 return;
 
-            basicHttpsBinding.ProxyAddress = new Uri(settings.Url);
-            basicHttpsBinding.UseDefaultWebProxy = false;
+            basicHttpBinding.ProxyAddress = new Uri(settings.Url);
+            basicHttpBinding.UseDefaultWebProxy = false;
             // Sets client authentication to None for every proxied endpoint, not only those with
             // proxy credentials.
-            basicHttpsBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+            basicHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
 
             if (String.IsNullOrEmpty(settings.Username))
                 return;
 
             // Proxy credentials are only set when a username is configured; the password is stored
             // encrypted and decrypted here.
-            basicHttpsBinding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.Basic;
+            basicHttpBinding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.Basic;
             client.ClientCredentials.UserName.UserName = settings.Username;
             client.ClientCredentials.UserName.Password = Crypto.Decrypt(settings.Password);
 
