@@ -213,7 +213,7 @@ namespace dramerio.Obiwan.Helper
                 {
                     // Use dramerio Cloud to send Mail
                     var ogSettings = ClientSettings.Instance;
-                    var container = ogSettings.Printers.FirstOrDefault() ?? (UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+                    var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
                     var uploadService = UploadServiceFactory.Create();
 
                     var recipients = new List<string>();

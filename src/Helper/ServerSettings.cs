@@ -31,7 +31,7 @@ namespace dramerio.Obiwan.Helper
             var ogSettings = Settings.ClientSettings.Instance;
             // Uses the first printer's credentials, or the first upload folder's. With neither, it
             // returns null and caches nothing.
-            var container = ogSettings.Printers.FirstOrDefault() ?? (Settings.UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+            var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
             if (container == null)
             {
                 return null;
@@ -51,7 +51,7 @@ namespace dramerio.Obiwan.Helper
         {
             
             var ogSettings = Settings.ClientSettings.Instance;
-            var container = ogSettings.Printers.FirstOrDefault() ?? (Settings.UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+            var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
             if (container == null)
             {
                 return null;

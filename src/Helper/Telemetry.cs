@@ -105,7 +105,7 @@ namespace dramerio.Obiwan.Helper
             try
             {
                 var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-                var container = ogSettings.Printers.FirstOrDefault() ?? (UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+                var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
                 if (container == null)
                 {
                     return;
@@ -133,7 +133,7 @@ namespace dramerio.Obiwan.Helper
             try
             {
                 var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-                var container = ogSettings.Printers.FirstOrDefault() ?? (UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+                var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
                 if (container == null)
                 {
                     return;
@@ -158,7 +158,7 @@ namespace dramerio.Obiwan.Helper
             try
             {
                 var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-                var container = ogSettings.Printers.FirstOrDefault() ?? (UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+                var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
                 if (container == null)
                 {
                     return;
@@ -234,7 +234,7 @@ namespace dramerio.Obiwan.Helper
         public static void SendTelemetryData(JObject data)
         {
             var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-            var container = ogSettings.Printers.FirstOrDefault() ?? (UploadContainer)ogSettings.UploadFolders.FirstOrDefault();
+            var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
             if (container == null)
             {
                 return;
