@@ -212,8 +212,8 @@ namespace dramerio.Obiwan.Helper
                 if (String.IsNullOrEmpty(mailSettings?.MailServer))
                 {
                     // Use dramerio Cloud to send Mail
-                    var ogSettings = ClientSettings.Instance;
-                    var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+                    var clientSettings = ClientSettings.Instance;
+                    var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
                     var uploadService = UploadServiceFactory.Create();
 
                     var recipients = new List<string>();

@@ -28,10 +28,10 @@ namespace dramerio.Obiwan.Helper
                 return cachedSettings[settingName];
             }
 
-            var ogSettings = Settings.ClientSettings.Instance;
+            var clientSettings = Settings.ClientSettings.Instance;
             // Uses the first printer's credentials, or the first upload folder's. With neither, it
             // returns null and caches nothing.
-            var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+            var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
             if (container == null)
             {
                 return null;
@@ -50,8 +50,8 @@ namespace dramerio.Obiwan.Helper
         public string GetServersideAdminMailAddress()
         {
             
-            var ogSettings = Settings.ClientSettings.Instance;
-            var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+            var clientSettings = Settings.ClientSettings.Instance;
+            var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
             if (container == null)
             {
                 return null;

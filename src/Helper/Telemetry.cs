@@ -104,8 +104,8 @@ namespace dramerio.Obiwan.Helper
         {
             try
             {
-                var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-                var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+                var clientSettings = Obiwan.Settings.ClientSettings.Instance;
+                var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
                 if (container == null)
                 {
                     return;
@@ -113,7 +113,7 @@ namespace dramerio.Obiwan.Helper
                 var data = new JObject();
                 data["operation"] = "CurrentConfig";
                 // Sends the whole client settings object as JSON.
-                data["config"] = JsonConvert.SerializeObject(ogSettings);
+                data["config"] = JsonConvert.SerializeObject(clientSettings);
 
                 SendTelemetryData(
                     container.Username,
@@ -132,8 +132,8 @@ namespace dramerio.Obiwan.Helper
         {
             try
             {
-                var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-                var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+                var clientSettings = Obiwan.Settings.ClientSettings.Instance;
+                var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
                 if (container == null)
                 {
                     return;
@@ -157,8 +157,8 @@ namespace dramerio.Obiwan.Helper
         {
             try
             {
-                var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-                var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+                var clientSettings = Obiwan.Settings.ClientSettings.Instance;
+                var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
                 if (container == null)
                 {
                     return;
@@ -233,8 +233,8 @@ namespace dramerio.Obiwan.Helper
         /// </summary>
         public static void SendTelemetryData(JObject data)
         {
-            var ogSettings = Obiwan.Settings.ClientSettings.Instance;
-            var container = ogSettings.Printers.FirstOrDefault() ?? ogSettings.UploadFolders.FirstOrDefault();
+            var clientSettings = Obiwan.Settings.ClientSettings.Instance;
+            var container = clientSettings.Printers.FirstOrDefault() ?? clientSettings.UploadFolders.FirstOrDefault();
             if (container == null)
             {
                 return;
