@@ -56,8 +56,7 @@ namespace dramerio.Obiwan.Helper
             {
                 return null;
             }
-            var email = UploadServiceFactory.Create().GetAdminMailAddress(container.Username, Settings.Crypto.Decrypt(container.Password));
-            return email;
+            return UploadServiceFactory.Create().GetAdminMailAddress(container.Username, Settings.Crypto.Decrypt(container.Password));
         }
     }
 }

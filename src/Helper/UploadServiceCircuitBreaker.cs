@@ -156,8 +156,7 @@ namespace dramerio.Obiwan.Helper
             if (wrappedObject is IKnowMyUrl wrappedKnow) return wrappedKnow.GetUrl();
             UploadServiceClient wrapped = wrappedObject as UploadServiceClient;
             if (wrapped == null) return string.Empty;
-            string url = wrapped.Endpoint.Address.Uri.ToString();
-            return url;
+            return wrapped.Endpoint.Address.Uri.ToString();
         }
         public string GetAdminMailAddress(string userName, string password)
         {

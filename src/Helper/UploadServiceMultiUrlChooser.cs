@@ -147,8 +147,7 @@ namespace dramerio.Obiwan.Helper
             if (uploadService is IKnowMyUrl knows) return knows.GetUrl();
             UploadServiceClient wrapped = uploadService as UploadServiceClient;
             if (wrapped == null) return string.Empty;
-            string url = wrapped.Endpoint.Address.Uri.ToString();
-            return url;
+            return wrapped.Endpoint.Address.Uri.ToString();
         }
 
         #endregion

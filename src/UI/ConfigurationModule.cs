@@ -600,7 +600,6 @@ namespace dramerio.Obiwan.UI
         /// <returns>A error code.</returns>
         private object OnErrorAction(NancyContext context, Exception ex)
         {
-            ex = new Exception(ex.Message);
             return Negotiate.WithModel(new { Message = ex.Message }).WithStatusCode(HttpStatusCode.InternalServerError);
         }
 
