@@ -108,8 +108,6 @@ namespace dramerio.Obiwan.Printing
                         client.Dispose();
                     }
                 }
-
-                client = null;
             }
         }
 

@@ -148,7 +148,6 @@ namespace dramerio.Obiwan.Upload
                                 File.Move(uploadingFilePath, renameErrorPath);
                             }
                         }
-                        uploadingFilePath = null;
                     }
 
                     if (fileErrors.Any())
