@@ -31,15 +31,13 @@ namespace dramerio.Obiwan.Settings
         {
             get
             {
+                if (Assembly.GetExecutingAssembly() != null)
                 {
-                    if (Assembly.GetExecutingAssembly() != null)
-                    {
-                        return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-                    }
-                    else
-                    {
-                        return "0.0.0.0";
-                    }
+                    return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+                }
+                else
+                {
+                    return "0.0.0.0";
                 }
             }
         }
