@@ -21,7 +21,7 @@ namespace dramerio.Obiwan.Helper
         /// ten-minute reset.
         /// </summary>
         HashSet<string> burnedUrls = new HashSet<string> ();
-        DateTime youngestBurndedUrlTimestamp = DateTime.MinValue;
+        DateTime youngestBurnedUrlTimestamp = DateTime.MinValue;
 
         public UploadServiceMultiUrlChooser(IUploadService uploadService)
         {
@@ -98,7 +98,7 @@ namespace dramerio.Obiwan.Helper
             if (cnt.GetValueOrDefault() < 2) return false;
 
             // in den letzten x-Minuten wurde ein Webservice nicht angesprochen => Liste zurücksetzen:
-            if ( burnedUrls.Any() && DateTime.Now - youngestBurndedUrlTimestamp > TimeSpan.FromMinutes(10))
+            if ( burnedUrls.Any() && DateTime.Now - youngestBurnedUrlTimestamp > TimeSpan.FromMinutes(10))
                 burnedUrls.Clear();
 
             // By the reset above, a URL burned at minute 0 is eligible again for a failure at
@@ -118,7 +118,7 @@ namespace dramerio.Obiwan.Helper
             // configured, while the inner layers report Uri.ToString(), which may normalise it.
             string currentUrl = knows != null ? knows.GetUrl() : us.Endpoint.Address.Uri.OriginalString;
             burnedUrls.Add(currentUrl);
-            youngestBurndedUrlTimestamp = DateTime.Now;
+            youngestBurnedUrlTimestamp = DateTime.Now;
 
             foreach (var url in ClientSettings.Instance.UploadServers)
             {

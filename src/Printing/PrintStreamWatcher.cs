@@ -82,7 +82,7 @@ namespace dramerio.Obiwan.Printing
                     client = await acceptTask;
                     log.Debug("Processing incomming print stream");
 
-                    ProcessIncommingData(client);
+                    ProcessIncomingData(client);
 
                 }
                 catch (ObjectDisposedException)
@@ -116,7 +116,7 @@ namespace dramerio.Obiwan.Printing
         /// Writes the job to a timestamped .spool file first and renames it once the name is
         /// resolved, so the final name never points at a half-written job.
         /// </summary>
-        private void ProcessIncommingData(TcpClient client)
+        private void ProcessIncomingData(TcpClient client)
         {
             try
             {

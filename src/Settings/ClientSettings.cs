@@ -117,7 +117,7 @@ namespace dramerio.Obiwan.Settings
                 Instance = result;
                 log.Debug("Client settings loaded");
 
-                DecrpytMailPassword(result);
+                DecryptMailPassword(result);
                 return result;
 
             }
@@ -159,7 +159,7 @@ namespace dramerio.Obiwan.Settings
             }
         }
 
-        private static void DecrpytMailPassword(ClientSettings settings)
+        private static void DecryptMailPassword(ClientSettings settings)
         {
             if (!string.IsNullOrEmpty(settings.MailSettings?.MailPassword))
             {
